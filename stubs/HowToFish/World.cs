@@ -50,7 +50,8 @@ public static class PlayerManager
     }
 }
 
-// The open sea: a flat surface at WaterHeight that holds floating bodies up and slows them.
+// The open sea: a flat surface at WaterHeight. Below it a body is lifted more the deeper it is (it floats about half
+// a metre down) and slowed by the water.
 public sealed class WaterManager : MonoBehaviour
 {
     public static float WaterHeight { get; set; }
@@ -61,10 +62,11 @@ public sealed class WaterManager : MonoBehaviour
     {
         foreach (Rigidbody body in FindObjectsByType<Rigidbody>())
         {
-            if (!body.gameObject.activeInHierarchy || body.IsSleeping || body.position.y >= WaterHeight) continue;
-            Vector3 at = body.position, v = body.linearVelocity;
-            body.position = new Vector3(at.x, WaterHeight, at.z);
-            body.linearVelocity = new Vector3(v.x * .96f, Mathf.Max(0f, v.y), v.z * .96f);
+            float depth = WaterHeight - body.position.y;
+            if (!body.gameObject.activeInHierarchy || body.IsSleeping || depth <= 0f) continue;
+            Vector3 v = body.linearVelocity;
+            v.y += Mathf.Min(depth, 1f) * 20f * Time.deltaTime;
+            body.linearVelocity = v * (1f - 1.5f * Time.deltaTime);
         }
     }
 }
