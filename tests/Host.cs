@@ -25,21 +25,24 @@ static class Host
         Console.SetOut(Log = new StringWriter());
     }
 
-    public static Plugin Start(string world = "Test World", int seed = 1, string cfg = null, string worlds = null)
+    static void Prepare(int seed, string cfg, string worlds)
     {
         Fresh(seed);
         if (cfg != null) File.WriteAllText(Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg"), cfg);
         if (worlds != null) File.WriteAllText(SavePath, worlds);
-        Session.Start(Root, world);
+    }
+
+    public static Plugin Start(string world = "Test World", int seed = 1, string cfg = null, string worlds = null, ushort port = 0)
+    {
+        Prepare(seed, cfg, worlds);
+        Session.Start(Root, world, port);
         return Plugin.Instance;
     }
 
     // Only the stand-in BepInEx's part: the plug-in loads, no world is open yet.
     public static Plugin Load(string cfg = null, string worlds = null)
     {
-        Fresh();
-        if (cfg != null) File.WriteAllText(Path.Combine(Root, "BepInEx", "config", Plugin.Guid + ".cfg"), cfg);
-        if (worlds != null) File.WriteAllText(SavePath, worlds);
+        Prepare(1, cfg, worlds);
         BepInEx.Paths.ConfigPath = Path.Combine(Root, "BepInEx", "config");
         BepInEx.Bootstrap.Chainloader.Start(AppContext.BaseDirectory);
         return Plugin.Instance;
