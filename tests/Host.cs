@@ -18,7 +18,8 @@ static class Host
     {
         StandInGame.Quit();
         FishmanItem.Prefabs.Clear();
-        EventAudio.End();
+        // EventAudio's statics outlive a plug-in; the real game loads it once a process.
+        foreach (string flag in new[] { "eventActive", "bossActive", "pendingThunder" }) HarmonyLib.AccessTools.Field(typeof(EventAudio), flag).SetValue(null, false);
         UnityEngine.Random.InitState(seed);
         Root = Path.Combine(Path.GetTempPath(), "fishmen-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));

@@ -26,7 +26,6 @@ namespace FishNet
     {
         public static NetworkManager NetworkManager { get; internal set; }
         public static ServerManager ServerManager => NetworkManager?.ServerManager;
-        public static ClientManager ClientManager => NetworkManager?.ClientManager;
         public static bool IsServerStarted => NetworkManager != null && NetworkManager.ServerManager.Started;
         public static bool IsClientStarted => NetworkManager != null && NetworkManager.ClientManager.Started;
     }
@@ -36,10 +35,7 @@ namespace FishNet.Broadcast { public interface IBroadcast { } }
 namespace FishNet.Transporting { public enum Channel : byte { Reliable, Unreliable } }
 namespace FishNet.Connection
 {
-    public sealed class NetworkConnection
-    {
-        public int ClientId { get; internal set; }
-    }
+    public sealed class NetworkConnection { }
 }
 
 namespace FishNet.Object.Synchronizing
@@ -64,7 +60,6 @@ namespace FishNet.Object
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool IsDeinitializing { get; internal set; }
-        public NetworkObject NetworkObject => GetComponent<NetworkObject>();
     }
 }
 

@@ -8,10 +8,7 @@ namespace UnityEngine
 {
     public enum AudioType { UNKNOWN, MPEG, WAV, OGGVORBIS }
 
-    public sealed class AudioClip : Object
-    {
-        public int bytes { get; internal set; }
-    }
+    public sealed class AudioClip : Object { }
 
     public sealed class AudioSource : Behaviour
     {
@@ -57,6 +54,6 @@ namespace UnityEngine.Networking
     public sealed class DownloadHandlerAudioClip
     {
         public static AudioClip GetContent(UnityWebRequest www) =>
-            www.result != UnityWebRequest.Result.Success ? null : new AudioClip { name = Path.GetFileNameWithoutExtension(new Uri(www.uri).LocalPath), bytes = www.data.Length };
+            www.result != UnityWebRequest.Result.Success ? null : new AudioClip { name = Path.GetFileNameWithoutExtension(new Uri(www.uri).LocalPath) };
     }
 }

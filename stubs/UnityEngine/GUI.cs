@@ -93,7 +93,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static void Label(Rect position, string text) => Record("label", position, text);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text);
         public static void Box(Rect position, GUIContent content) => Record("box", position, content.text);
         public static bool Button(Rect position, string text, GUIStyle style) { Record("button", position, text); return Clicked(position); }

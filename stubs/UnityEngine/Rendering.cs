@@ -94,7 +94,6 @@ namespace UnityEngine
         static Texture2D Solid(string name) { var t = new Texture2D(4, 4) { name = name }; for (int i = 0; i < 16; i++) t.pixels[i] = Color.white; return t; }
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
         internal void Load(ImageResult image)
         {
