@@ -23,7 +23,8 @@ public static class Program
             else if (args[i] == "--client") client = ushort.Parse(args[i + 1]);
             else { Console.Error.WriteLine("usage: example [--root DIR] [--world NAME] [--host PORT | --client PORT]"); return; }
         }
-        Session.Start(root, world, host, client);
+        try { Session.Start(root, world, host, client); }
+        catch (System.Net.Sockets.SocketException ex) { Console.Error.WriteLine("Could not open the game on port " + (host + client) + ": " + ex.Message); return; }
         string line;
         while ((line = Console.ReadLine()) != null) if (!Session.Run(line)) return;
         Session.Run("quit");
