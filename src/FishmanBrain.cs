@@ -183,7 +183,7 @@ namespace FishmenInvasionMod
             GameObject audioHost = new GameObject("Fishmen Invasion audio");
             UnityEngine.Object.DontDestroyOnLoad(audioHost);
             musicSource = audioHost.AddComponent<AudioSource>();
-            musicSource.loop = true; musicSource.playOnAwake = false; musicSource.spatialBlend = 0f;
+            musicSource.loop = true; musicSource.playOnAwake = false; musicSource.spatialBlend = 0f; musicSource.volume = 0f;
             fxSource = audioHost.AddComponent<AudioSource>();
             fxSource.playOnAwake = false; fxSource.spatialBlend = 0f;
         }

@@ -172,7 +172,7 @@ namespace FishmenInvasionMod
             musicVolume.Value = Mathf.Clamp01(musicVolume.Value);
         }
         public void SaveOptions(float amount, float health, float attack, float frequency, float volume) { amountMultiplier.Value = Mathf.Clamp(amount, .5f, 3f); healthMultiplier.Value = Mathf.Clamp(health, .5f, 3f); attackMultiplier.Value = Mathf.Clamp(attack, .25f, 2f); frequencyMultiplier.Value = Mathf.Clamp(frequency, .5f, 3f); SetMusicVolume(volume); Config.Save(); Status = InstanceFinder.IsServerStarted ? "Host invasion settings saved." : "Local preferences saved. Gameplay scaling is controlled by the host."; }
-        public void SetMusicVolume(float volume) { musicVolume.Value = Mathf.Clamp01(volume); State.musicVolume = musicVolume.Value; EventAudio.SetMusicVolume(musicVolume.Value); }
+        public void SetMusicVolume(float volume) { musicVolume.Value = Mathf.Clamp01(volume); State.musicVolume = musicVolume.Value; EventAudio.SetMusicVolume(EffectiveMusicEnabled ? musicVolume.Value : 0f); }
         public void SetToggle(string key,bool value) { if(key=="events") eventsEnabled.Value=value; else if(key=="lightning") lightningEnabled.Value=value; else if(key=="music") musicEnabled.Value=value; Config.Save(); if(key=="events"&&!value&&InstanceFinder.IsServerStarted&&State.active) CancelEvent(false); }
         void RegisterNetwork() { if (manager == InstanceFinder.NetworkManager) return; if (manager != null) manager.ClientManager.UnregisterBroadcast<StateMessage>(ReceiveState); manager = InstanceFinder.NetworkManager; if (manager != null) manager.ClientManager.RegisterBroadcast<StateMessage>(ReceiveState); }
 

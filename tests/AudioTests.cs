@@ -30,7 +30,7 @@ public class AudioTests
         AudioSource[] sources = UnityEngine.Object.FindObjectsByType<AudioSource>();
         AudioSource music = sources[0], effects = sources[1];
         Assert.Equal(("Thunderclapeventstartsound", .58f), (effects.StandInOneShots.Single().clip.name, effects.StandInOneShots.Single().volume));
-        Assert.True(music.isPlaying);
+        Assert.True(music.isPlaying && music.volume == 0f);
         Assert.Equal("FishmenInvasionEventMusic", music.clip.name);
         Host.Run("wait 10");
         Assert.Equal(.42f * .7f, music.volume, 3);
@@ -44,6 +44,7 @@ public class AudioTests
         Assert.Equal(("FishmanInvasionBossFightMusic", 2), (music.clip.name, effects.StandInOneShots.Count));
         plugin.SetToggle("music", false);
         Host.Run("wait 5");
+        plugin.SetMusicVolume(.5f);
         Assert.Equal(0f, music.volume);
     }
 }
