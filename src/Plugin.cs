@@ -377,7 +377,7 @@ namespace FishmenInvasionMod
                 {
                     State.bossHp = boss._hp.Value; State.bossMaxHp = Mathf.Max(State.bossMaxHp, boss._hp.Value);
                     if (Time.time >= nextMinionFill) { nextMinionFill = Time.time + 1f; FillBossMinions(); }
-                    if (Time.time >= nextBossThunder) { nextBossThunder = Time.time + UnityEngine.Random.Range(4f, 8f); State.thunderSignal++; }
+                    if (Time.time >= nextBossThunder) { nextBossThunder = Time.time + UnityEngine.Random.Range(4f, 8f); State.thunderSignal++; flashStarted = Time.unscaledTime; EventAudio.Begin(true, true); }
                     UpdateVariantCounts();
                 }
                 return;
@@ -399,7 +399,7 @@ namespace FishmenInvasionMod
 
         void BeginNextRound()
         {
-            State.round++; State.roundSignal++; State.thunderSignal++; State.intro = true; pendingRoundEnemies = 0; State.alive = State.total; introEnds = Time.time + 2.4f;
+            State.round++; State.roundSignal++; State.thunderSignal++; State.intro = true; pendingRoundEnemies = 0; State.alive = State.total; introEnds = Time.time + 2.4f; flashStarted = Time.unscaledTime; EventAudio.Begin(State.boss, true);
             Status = "Wave " + State.wave + ", round " + State.round + " incoming!"; Broadcast();
         }
 

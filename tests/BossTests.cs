@@ -31,6 +31,7 @@ public class BossTests
         int thunder = plugin.State.thunderSignal;
         Host.Run("wait 8");
         Assert.True(plugin.State.thunderSignal > thunder);
+        Assert.InRange(plugin.FlashAge, 0f, 8f);
     }
 
     [Fact]

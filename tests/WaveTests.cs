@@ -68,6 +68,7 @@ public class WaveTests
         Assert.Equal(10, most);
         Assert.True(variants);
         Assert.Equal((36, 2), (killed, round));
+        Assert.Equal(3, Object.FindObjectsByType<AudioSource>()[1].StandInOneShots.Count);
         Assert.Equal("Fishmen invasion defeated! Wave 5 complete.", plugin.Status);
         Assert.Contains("\"completedWaves\":5", File.ReadAllText(Host.SavePath));
     }
