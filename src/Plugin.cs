@@ -629,7 +629,7 @@ namespace FishmenInvasionMod
             int wave=State.active?State.wave:State.completed+1; int round=State.active?State.round:State.nextRound;
             int waves=State.active&&State.boss?0:(10-wave%10)%10; int normal=0; for(int i=wave;i<wave+waves;i++)normal+=Rules.Rounds(i); if(waves>0)normal=Mathf.Max(0,normal-round+1);
             GUI.Label(new Rect(35,680,width-70,25),"INVASION PROGRESS",headerStyle);
-            GUI.Label(new Rect(35,707,width-70,25),(State.active?"Current":"Next")+" wave "+wave+", round "+round+" / "+Rules.Rounds(wave)+(State.active?"  •  Event active":"  •  "+State.fishRemaining+" fish until next wave"),labelStyle);
+            GUI.Label(new Rect(35,707,width-70,25),(State.active?"Current":"Next")+" wave "+wave+", round "+round+" / "+(State.active?State.totalRounds:Rules.Rounds(wave))+(State.active?"  •  Event active":"  •  "+State.fishRemaining+" fish until next wave"),labelStyle);
             GUI.Label(new Rect(35,735,width-70,25),waves==0?(State.active?"Boss event active":"Next wave is a boss event"):"Boss in "+waves+" wave(s), about "+normal+" normal round(s)",labelStyle);
             GUI.enabled=host && !State.active; float w=(width-88)/4f;
             if(GUI.Button(new Rect(35,770,w,34),"WAVE -",buttonStyle)) AdjustProgress(-1,0);

@@ -95,6 +95,9 @@ public class OptionsTests
         Assert.Equal("Boss in 6 wave(s), about 16 normal round(s)", Drawn("Boss in").text);
         Host.Run("click WAVE -");
         Assert.Equal((2, 1), (plugin.State.completed, plugin.State.nextRound));
+        Host.Run("click FORCE RANDOM BOSS", "wait 0.02");
+        Assert.StartsWith("Current wave 3, round 1 / 1", Drawn("Current wave").text);
+        Host.Run("click END EVENT");
         Host.Run("click RESET WAVES", "click FORCE START WAVE", "click WAVE +");
         Assert.Equal(1, plugin.State.wave);
         Host.Run("click END EVENT");
