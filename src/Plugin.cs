@@ -292,9 +292,9 @@ namespace FishmenInvasionMod
 
         AttackingFish SpawnEnemy(FishmanKind kind, bool isBoss = false)
         {
-            float spawnDelay = isBoss ? UnityEngine.Random.Range(2.5f, 3f) : UnityEngine.Random.Range(.5f, 1.5f);
+            float size = isBoss ? UnityEngine.Random.Range(Rules.BossMinSize, Rules.BossMaxSize) : UnityEngine.Random.Range(Rules.MinionMinSize, Rules.MinionMaxSize);
             Vector3 position; if (!TryGetEnemySpawnPosition(out position)) return null;
-            AttackingFish enemy = FishmanItem.Spawn(position, State.wave, HealthMultiplier, AttackMultiplier, kind, spawnDelay, isBoss && State.revenge );
+            AttackingFish enemy = FishmanItem.Spawn(position, State.wave, HealthMultiplier, AttackMultiplier, kind, size, isBoss && State.revenge);
             if (enemy != null) { spawned.Add(enemy); if (!isBoss) active.Add(enemy); }
             return enemy;
         }
