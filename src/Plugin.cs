@@ -201,7 +201,7 @@ namespace FishmenInvasionMod
             if (State.active) CancelEvent(false);
             world = save.worlds.FirstOrDefault(w => w.name == name); if (world == null) { world = new WorldData { name = name }; save.worlds.Add(world); }
             if (world.bosses == null) world.bosses = new List<BossRecord>();
-            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(5, 21); world.nextRound = Mathf.Clamp(world.nextRound, 1, Rules.Rounds(world.completedWaves + 1));
+            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(Rules.MinCatchGoal, Rules.MaxCatchGoal + 1); world.nextRound = Mathf.Clamp(world.nextRound, 1, Rules.Rounds(world.completedWaves + 1));
             State = new EventState { completed = world.completedWaves }; active.Clear(); spawned.Clear(); boss = null;
             Status = "Invasion watch reset: defeat " + Rules.CatchTarget(world.nextBaseGoal, FrequencyMultiplier) + " fish to draw the next wave.";
             Persist(); Broadcast();
@@ -224,7 +224,7 @@ namespace FishmenInvasionMod
         {
             if (world == null || !FishmanItem.Ready) return;
             int wave = world.completedWaves + 1;
-            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(5, 21);
+            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(Rules.MinCatchGoal, Rules.MaxCatchGoal + 1);
             active.Clear(); spawned.Clear(); boss = null;
             activeBossRecord = null; activeBossBaseName = "";
             bool bossWave = forceBoss || wave % 10 == 0;
@@ -305,14 +305,14 @@ namespace FishmenInvasionMod
             foreach (AttackingFish enemy in spawned.ToArray()) if (enemy != null && !enemy.IsDeinitializing && enemy._hp.Value > 0) enemy.DestroyItem(0, 255);
             if (boss != null && !boss.IsDeinitializing && boss._hp.Value > 0) boss.DestroyItem(0, 255);
             active.Clear(); spawned.Clear(); boss = null; pendingRoundEnemies = 0;
-            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(5, 21);
+            world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(Rules.MinCatchGoal, Rules.MaxCatchGoal + 1);
             ApplyState(new EventState { completed = world.completedWaves, roundSignal = State.roundSignal, thunderSignal = State.thunderSignal });
             Status = "The host ended the invasion. Living Fishmen and the boss were removed.";
             Persist(); Broadcast();
         }
         public void AdjustProgress(int waveDelta, int roundDelta, bool reset = false) {
             if (!InstanceFinder.IsServerStarted || world == null || State.active) return;
-            if (reset) { world.completedWaves = 0; world.nextRound = 1; world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(5, 21); }
+            if (reset) { world.completedWaves = 0; world.nextRound = 1; world.catches = 0; world.nextBaseGoal = UnityEngine.Random.Range(Rules.MinCatchGoal, Rules.MaxCatchGoal + 1); }
             else { world.completedWaves = Mathf.Clamp(world.completedWaves + waveDelta, 0, 999); world.nextRound = waveDelta != 0 ? 1 : Mathf.Clamp(world.nextRound + roundDelta, 1, Rules.Rounds(world.completedWaves + 1)); }
             State.completed = world.completedWaves; Status = "Next invasion: wave " + (world.completedWaves + 1) + ", round " + world.nextRound + ". Progress saved."; Persist(); Broadcast();
         }
