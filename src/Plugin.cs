@@ -252,7 +252,7 @@ namespace FishmenInvasionMod
 
         void PrepareBoss(EventState next)
         {
-            FishmanKind kind = (FishmanKind)UnityEngine.Random.Range(3, 7);
+            FishmanKind kind = (FishmanKind)UnityEngine.Random.Range((int)FishmanKind.Deepjaw, (int)FishmanKind.PufferTitan + 1);
             next.total = 10; next.alive = 10;
             float roll = UnityEngine.Random.value;
             List<BossRecord> living = world.bosses.Where(x => !x.revengeDefeated).ToList();
@@ -548,7 +548,7 @@ namespace FishmenInvasionMod
                 Color old=GUI.color; GUI.color = State.revenge ? new Color(.95f,.05f,.04f) : new Color(.78f,.18f,.62f);
                 GUI.DrawTexture(new Rect(left,top+108,width*hp,24), Texture2D.whiteTexture); GUI.color = new Color(.12f,.08f,.13f);
                 GUI.DrawTexture(new Rect(left+width*hp,top+108,width*(1-hp),24), Texture2D.whiteTexture); GUI.color=old;
-                FishmanKind icon = (FishmanKind)Mathf.Clamp(State.bossKind,3,6); Texture2D iconTexture;
+                FishmanKind icon = (FishmanKind)Mathf.Clamp(State.bossKind,(int)FishmanKind.Deepjaw,(int)FishmanKind.PufferTitan); Texture2D iconTexture;
                 if (Assets.Icons.TryGetValue(icon, out iconTexture)) GUI.DrawTexture(new Rect(left+92,top+104,34,34), iconTexture, ScaleMode.ScaleToFit, true);
                 GUI.Label(new Rect(left+8,top+107,82,26), "BOSS " + State.bossNumber, barStyle);
                 GUI.Label(new Rect(left,top+107,width,26), State.bossName + "  •  " + State.bossHp + " / " + State.bossMaxHp, barStyle);
