@@ -91,9 +91,9 @@ namespace FishmenInvasionMod
             foreach(var group in groups)if(group.Count>=8)
             {
                 Bounds hit=new Bounds(group[0],Vector3.zero);for(int i=1;i<group.Count;i++)hit.Encapsulate(group[i]);
-                Vector3 padding=hit.size*.01f;Vector3 center=Vector3.Max(b.min,hit.min-padding);Vector3 end=Vector3.Min(b.max,hit.max+padding);Vector3 hitSize=end-center;
+                Vector3 padding=hit.size*.01f;Vector3 start=Vector3.Max(b.min,hit.min-padding);Vector3 end=Vector3.Min(b.max,hit.max+padding);Vector3 hitSize=end-start;
                 if(hitSize.x<.03f||hitSize.y<.03f||hitSize.z<.03f)continue;
-                BoxCollider box=root.AddComponent<BoxCollider>();box.center=(center+end)*.5f;box.size=hitSize;
+                BoxCollider box=root.AddComponent<BoxCollider>();box.center=(start+end)*.5f;box.size=hitSize;
             }
         }
         void Awake()
