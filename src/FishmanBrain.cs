@@ -162,8 +162,8 @@ namespace FishmenInvasionMod
 
         private static string Find(string folder, string packaged, string original)
         {
-            string next = System.IO.Path.Combine(folder, packaged);
-            return System.IO.File.Exists(next) ? next : System.IO.Path.Combine(folder, "assets", original);
+            string packagedPath = System.IO.Path.Combine(folder, packaged);
+            return System.IO.File.Exists(packagedPath) ? packagedPath : System.IO.Path.Combine(folder, "assets", original);
         }
 
         private static System.Collections.IEnumerator LoadOne(string path, System.Action<AudioClip> assign)
