@@ -416,9 +416,8 @@ namespace FishmenInvasionMod
         void CompleteEvent()
         {
             if (!State.active) return;
-            bool wasBoss = State.boss; int number = State.bossNumber;
             world.completedWaves++; world.nextRound = 1;
-            Status = wasBoss ? "Boss " + number + " defeated! Wave " + world.completedWaves + " complete." : "Fishmen invasion defeated! Wave " + world.completedWaves + " complete.";
+            Status = State.boss ? "Boss " + State.bossNumber + " defeated! Wave " + world.completedWaves + " complete." : "Fishmen invasion defeated! Wave " + world.completedWaves + " complete.";
             ApplyState(new EventState { completed = world.completedWaves, roundSignal = State.roundSignal, thunderSignal = State.thunderSignal });
             active.Clear(); pendingRoundEnemies = 0; boss = null; Persist(); Broadcast();
         }
