@@ -8,7 +8,7 @@ namespace FishmenInvasionMod
 {
     public static class FishmanItem
     {
-        public static bool Ready=>Prefabs.Count==7;
+        public static bool Ready=>Prefabs.Count==Names.Length;
         public static readonly Dictionary<FishmanKind,AttackingFish> Prefabs=new Dictionary<FishmanKind,AttackingFish>();
         static readonly string[] Names={"Fishman","Fishman Brute","Fishman Leaper","Deepjaw","Barnacle Colossus","Tidecaller","Puffer Titan"};
         static GameObject storage;
@@ -33,7 +33,7 @@ namespace FishmenInvasionMod
                 candidates.FirstOrDefault(x=>(x.name??"").IndexOf("goblin",StringComparison.OrdinalIgnoreCase)>=0&&(x.name??"").IndexOf("shark",StringComparison.OrdinalIgnoreCase)>=0);
             if(goblinShark==null)throw new Exception("The vanilla Goblin Shark boss prefab was not found; Fishmen boss registration needs the game's Goblin Shark AI.");
             storage=new GameObject("Fishmen Invasion prefab storage");storage.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(storage);
-            for(int i=0;i<7;i++)RegisterOne((FishmanKind)i,(FishmanKind)i<FishmanKind.Deepjaw?tuna:goblinShark,items);
+            for(int i=0;i<Names.Length;i++)RegisterOne((FishmanKind)i,(FishmanKind)i<FishmanKind.Deepjaw?tuna:goblinShark,items);
             Plugin.Log("Registered Fishmen minions on Tuna AI and all four bosses on Goblin Shark AI.");
         }
         static void RegisterOne(FishmanKind kind,AttackingFish source,Dictionary<byte,Item> ids)
